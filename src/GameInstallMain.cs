@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using static PcLancher.Form1;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 namespace PcLancher
 {
@@ -605,7 +604,7 @@ namespace PcLancher
                 Console.WriteLine($"finalpath:{finalFilePath}");
 
                 int bufferSize = 81920; // 80KB 缓冲区
-                await using (var finalFileStream = new FileStream(finalFilePath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, useAsync: true))
+                using (var finalFileStream = new FileStream(finalFilePath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, useAsync: true))
                 {
                     // 1. 遍历所有分片文件
 
@@ -620,7 +619,7 @@ namespace PcLancher
                             isCanCompare = false;
                             break;
                         }
-                        await using (var chunkStream = new FileStream(trunkFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize, useAsync: true))
+                        using (var chunkStream = new FileStream(trunkFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize, useAsync: true))
                         {
                             // 3. 异步拷贝分片到最终文件
                             await chunkStream.CopyToAsync(finalFileStream);
@@ -965,7 +964,7 @@ namespace PcLancher
                             throw new Exception("stop game");
                         }
                         Console.WriteLine($"DownloadChunkAsync _globalCts: {_globalCts.IsCancellationRequested}");
-                        await using (var targetStream = new FileStream(
+                        using (var targetStream = new FileStream(
                             tempPath,
                             FileMode.OpenOrCreate,
                             FileAccess.Write,
@@ -977,7 +976,7 @@ namespace PcLancher
                             targetStream.Seek(hasPos, SeekOrigin.Begin);
 
                             // 异步读取响应流
-                            await using (var responseStream = await response.Content.ReadAsStreamAsync(csToken))
+                            using (var responseStream = await response.Content.ReadAsStreamAsync())
                             {
                                 await StreamCopyAsync(
                                 index,
@@ -1035,7 +1034,7 @@ namespace PcLancher
                 // 改为可中断循环
                 while (!_globalCts.IsCancellationRequested && !csToken.IsCancellationRequested)
                 {
-                    byteRead = await source.ReadAsync(buffer, csToken);
+                    byteRead = await source.ReadAsync(buffer, 0, buffer.Length, csToken);
                     if (byteRead <= 0) break;
 
                     //阻止后续数据写入
@@ -1045,7 +1044,7 @@ namespace PcLancher
                         throw new OperationCanceledException("Global cancellation");
 
                     // 写入并立即检查
-                    await destination.WriteAsync(buffer.AsMemory(0, byteRead), csToken);
+                    await destination.WriteAsync(buffer, 0, byteRead, csToken);
                     await destination.FlushAsync(); // 确保写入物理存储
                     trunkList[index].HasDown += byteRead;
                 }

@@ -62,5 +62,93 @@ namespace PcLancher
             Console.WriteLine("response:" + JsonConvert.SerializeObject(returnData));
             return JsonConvert.SerializeObject(response);
         }
+
+        /// <summary>
+        /// Installs into the folder the user chose, or continues in the recorded one when folder is "".
+        /// </summary>
+        public async Task InstallGame(string folder)
+        {
+            if (!string.IsNullOrEmpty(folder))
+            {
+                new Init().SetDownForderBase(folder);
+                DefineConfig.InstallGameDir = folder;
+                DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_game_downloadpath, new Dictionary<string, object> { { "download_path", folder } });
+            }
+            DefineConfig.DownLoadUUid = WindowsInfo.CreateUUid();
+            DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_game_download, new Dictionary<string, object>());
+            GameInstallMain.Instance.SetInWhichStep(2);
+            await GameInstallMain.Instance.ToStartInstallGame(folder ?? "");
+        }
+
+        public void StopInstall()
+        {
+            GameInstallMain.Instance.StopInstall();
+        }
+
+        public async Task StartGame()
+        {
+            DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_game_start, new Dictionary<string, object>());
+            await GameInstallMain.Instance.StartGame(GameInstallMain._theForm);
+        }
+
+        public void OpenGameFolder()
+        {
+            DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_find_game, new Dictionary<string, object>());
+            GameInstallMain.Instance.FindGamePath();
+        }
+
+        /// <summary>
+        /// After the user confirms, removes the game and starts the uninstaller, which ends the launcher.
+        /// </summary>
+        public void UninstallGame()
+        {
+            DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_game_uninstall, new Dictionary<string, object>());
+            if (GameInstallMain._theForm?.UninstallConfirmPop() != true)
+            {
+                return;
+            }
+            DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_uninstall_conform, new Dictionary<string, object>());
+            if (RemoveGame())
+            {
+                string uninstallExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DefineConfig.GetUninstallExe());
+                new UninstallMonitor().StartUninstall(uninstallExe, LanguageManager.WhichBigCatCultrue());
+            }
+        }
+
+        /// <summary>
+        /// The game's folder and registry key, its saved-data key and the page cache; false, after
+        /// telling the user why, when the folder could not be removed.
+        /// </summary>
+        internal bool RemoveGame()
+        {
+            GameInstallInfo gameInstallInfo = new GameInstallInfo();
+            string company = gameInstallInfo.GameGameCompanyName();
+            string product = gameInstallInfo.GameGameProductName();
+            UninstallMonitor monitor = new UninstallMonitor();
+            var (issuccess, errortype, errmsg) = monitor.DeleteGamePath();
+            if (!issuccess)
+            {
+                GameInstallMain._theForm?.UninstallErrorPop(errortype, errmsg);
+                return false;
+            }
+            if (!string.IsNullOrEmpty(company) && !string.IsNullOrEmpty(product))
+            {
+                new Library().RemoveGameCacheDataRegistryDir(company, product);
+            }
+            monitor.DeleteWebviewCache();
+            return true;
+        }
+
+        public void SetLanguage(string lang)
+        {
+            string culture = LanguageManager.WhichCultrue(lang);
+            new Library().SetLancherLangRegistry(culture);
+            LanguageManager.SetCulture(new System.Globalization.CultureInfo(culture));
+        }
+
+        public string GetText(string key)
+        {
+            return LanguageManager.GetString(key) ?? "";
+        }
     }
 }

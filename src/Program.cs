@@ -156,7 +156,7 @@ namespace PcLancher
                 {"content",errorMsg+"\n \n" }
             };
             // The report is not awaited, so this handler returns before the upload finishes.
-            _ = HttpServiceApi.ErrorReport(exMessage);
+            _ = Task.Run(() => HttpServiceApi.ErrorReport(exMessage));
         }
 
         // 检查是否已有实例运行

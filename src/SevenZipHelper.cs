@@ -8,7 +8,7 @@ namespace PcLancher
     internal class SevenZipHelper
     {
         // 配置参数（根据你的路径修改）
-        private const string Default7zPath = @".\Tools\unzip\7z.exe"; // 或绝对路径如 @"C:\Program Files\7-Zip\7z.exe"
+        private static readonly string Default7zPath = Path.Combine(".", "Tools", "unzip", "7z.exe"); // 或绝对路径如 @"C:\Program Files\7-Zip\7z.exe"
 
         /// <summary>
         /// Extracts synchronously and blocks until 7z exits; a nonzero exit code throws, so a

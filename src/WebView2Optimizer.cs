@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Threading.Tasks;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace PcLancher
 {
