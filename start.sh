@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 dotnet build src -v q -nologo
 out=src/bin/Debug/net48
 log=$(mktemp)
-python3 -u stubs/server.py 0 stubs/game/DemoGame --rate 2048 --pad 40 > "$log" &
+python3 -u stubs/server.py 0 stubs/game/DemoGame --rate 512 --pad 40 > "$log" &
 server=$!
 trap 'kill $server; rm -f "$log"' EXIT
 until grep -q listening "$log"; do sleep 0.2; done

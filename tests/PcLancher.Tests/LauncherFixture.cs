@@ -45,8 +45,11 @@ namespace PcLancher.Tests
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
-            bool ok = Until(() => Form != null && Form.IsHandleCreated && PageLogReady() && GameDownInfo.InitGameDownInfoData.TotalSize > 0, 60);
-            Assert.True(ok, $"form {Form != null} handle {Form?.IsHandleCreated} size {GameDownInfo.InitGameDownInfoData.TotalSize} " + string.Join("\n", lines));
+            if (!Until(() => Form != null && Form.IsHandleCreated && PageLogReady() && GameDownInfo.InitGameDownInfoData.TotalSize > 0, 60))
+            {
+                server.Kill();
+                throw new TimeoutException("the launcher did not start: " + string.Join("\n", lines));
+            }
         }
 
         private Process StartServer(string game, out string url)
@@ -60,6 +63,7 @@ namespace PcLancher.Tests
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
             });
             url = process.StandardOutput.ReadLine().Substring("listening on ".Length);
             new Thread(() =>
