@@ -171,7 +171,7 @@ namespace PcLancher
                 _theForm?.NotFindGamePop();
                 return;
             }
-            DirectoryOpener.OpenFolder("\"" + selecedPath + "\"");
+            DirectoryOpener.OpenFolder(selecedPath);
             return;
         }
         public async Task StartGame(Form1 _mainForm)

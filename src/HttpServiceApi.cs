@@ -67,7 +67,7 @@ namespace PcLancher
                 {
                     string gameId = DefineConfig.GameId;
                     string buddle = DefineConfig.BuddleID;
-                    string url = DefineConfig.HttpServerApiUrl+ GetLongGclid + "?game_id="+ gameId.ToString() + "&bundle="+ buddle + "&time=" + WindowsInfo.GetTimeStamp().ToString()+"&type=1&gvalue="+ shortGclid;
+                    string url = DefineConfig.ApiHost + DefineConfig.HttpServerApiUrl+ GetLongGclid + "?game_id="+ gameId.ToString() + "&bundle="+ buddle + "&time=" + WindowsInfo.GetTimeStamp().ToString()+"&type=1&gvalue="+ shortGclid;
                     // GetHttpResponse returns "" rather than null on failure, so JObject.Parse of
                     // "" throws and sends control to the retry path.
                     string gameInfo = HttpServiceApi.GetHttpResponse(url, 5000);
@@ -97,7 +97,7 @@ namespace PcLancher
         public static void GadsReport(GCEvent type)
         {
             string typeStr = type.ToString();
-            // Unlike ReportData, this URL puts ApiHost in front of HttpServerApiUrl.
+            // Like ReportData, this URL puts ApiHost in front of HttpServerApiUrl.
             String serverUrl = DefineConfig.ApiHost + DefineConfig.HttpServerApiUrl + GadsReportAction;
             Dictionary<string, string> reportData = new Dictionary<string, string>();
             reportData["type"] = typeStr;
@@ -112,7 +112,7 @@ namespace PcLancher
         public static void ReportData(DataUpload.SSEvent type, Dictionary<string, object> reportDataParam)
         {
             string typeStr = type.ToString();
-            String serverUrl = DefineConfig.HttpServerApiUrl + DataReportAction;
+            String serverUrl = DefineConfig.ApiHost + DefineConfig.HttpServerApiUrl + DataReportAction;
             Dictionary<string, string> reportData = new Dictionary<string, string>();       
             if (reportDataParam.Count > 0f)
             {
@@ -211,7 +211,7 @@ namespace PcLancher
         {
             string gameId = DefineConfig.GetGameId();
             string buddle = DefineConfig.BuddleID;
-            string url = DefineConfig.HttpServerApiUrl+ DownGameAction + "?game_id="+ gameId.ToString() + "&bundle="+ buddle + "&time=" + WindowsInfo.GetTimeStamp().ToString();
+            string url = DefineConfig.ApiHost + DefineConfig.HttpServerApiUrl+ DownGameAction + "?game_id="+ gameId.ToString() + "&bundle="+ buddle + "&time=" + WindowsInfo.GetTimeStamp().ToString();
             WindowsInfo.ConsoleWrite(url, (int)WindowsInfo.LogFlag.MAIN);
             return HttpServiceApi.GetHttpResponse(url, 5000);
         }

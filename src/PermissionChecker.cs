@@ -41,6 +41,7 @@ namespace PcLancher
             ProcessStartInfo startInfo = new ProcessStartInfo
             {
                 FileName = Application.ExecutablePath,
+                Arguments = "userunas", // 讓新實例在舊實例仍持有互斥鎖時也能啟動
                 UseShellExecute = true,
                 Verb = "runas" // 觸發 UAC
             };

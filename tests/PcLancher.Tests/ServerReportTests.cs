@@ -1,0 +1,34 @@
+using Xunit;
+
+namespace PcLancher.Tests
+{
+    [Collection("launcher")]
+    public class ServerReportTests
+    {
+        private readonly LauncherFixture f;
+
+        public ServerReportTests(LauncherFixture fixture)
+        {
+            f = fixture;
+        }
+
+        [Fact]
+        public void DataReportAndAttributionReachTheApiHost()
+        {
+            try
+            {
+                HttpServiceApi.ReportData(DataUpload.SSEvent.mj_pc_find_game, new Dictionary<string, object> { { "step", "3" } });
+                Assert.True(f.ServerSaw("POST http://api.launcher.example/adjust/testipv6/data/receive", "\"type\": \"mj_pc_find_game\"", "\"step\": \"3\""));
+
+                Task gclid = Task.Run(() => HttpServiceApi.GetLongGclidFunc("short1"));
+                Assert.True(gclid.Wait(15000));
+                Assert.Equal("long-short1", DefineConfig.GClidId);
+                Assert.True(f.ServerSaw("POST http://api.launcher.example/adjust/testipv6/gads", "\"type\": \"GG_open_downloader\"", "\"gclid\": \"long-short1\""));
+            }
+            finally
+            {
+                DefineConfig.GClidId = "";
+            }
+        }
+    }
+}
