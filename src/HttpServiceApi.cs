@@ -102,7 +102,7 @@ namespace PcLancher
             Dictionary<string, string> reportData = new Dictionary<string, string>();
             reportData["type"] = typeStr;
             reportData = HttpServiceApi.AddConmmenParam(reportData);
-            HttpServiceApi.CreatePostHttpResponse(serverUrl, reportData);
+            HttpServiceApi.CreatePostHttpResponse(serverUrl, reportData)?.Close();
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace PcLancher
             // AddConmmenParam uses Add, so a caller key that matches a common field such as "time"
             // or "game_id" throws ArgumentException.
             reportData = HttpServiceApi.AddConmmenParam(reportData);
-            HttpServiceApi.CreatePostHttpResponse(serverUrl, reportData);
+            HttpServiceApi.CreatePostHttpResponse(serverUrl, reportData)?.Close();
         }
         public static void AddDataReport(DataUpload.SSEvent theEvent, Dictionary<string, object> theDatas)
         {
@@ -183,7 +183,7 @@ namespace PcLancher
             // Test builds log the report but never post it.
             if (!DefineConfig.isTest)
             {
-                HttpServiceApi.CreatePostHttpResponse(reportUrl, reportData);
+                HttpServiceApi.CreatePostHttpResponse(reportUrl, reportData)?.Close();
             }
         }
 
@@ -314,8 +314,8 @@ namespace PcLancher
                     }
                 }
                 string[] values = request.Headers.GetValues("Content-Type");
-                // The response is handed to the caller undisposed; callers that drop it leave its
-                // disposal to the runtime.
+                // The response is handed to the caller undisposed; the caller closes it, since an
+                // open response holds one of the host's few connections.
                 return request.GetResponse() as HttpWebResponse;
             }
             catch (Exception error)
