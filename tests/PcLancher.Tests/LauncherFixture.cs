@@ -98,6 +98,11 @@ namespace PcLancher.Tests
             return Until(() => { lock (lines) return lines.Any(l => parts.All(l.Contains)); }, 15);
         }
 
+        public int ServerCount(params string[] parts)
+        {
+            lock (lines) return lines.Count(l => parts.All(l.Contains));
+        }
+
         public T Ui<T>(Func<T> work) => (T)Form.Invoke(work);
 
         private bool PageLogReady() => Ui(() => Form.Controls.Find("log", true).Length > 0 && Form.Controls.Find("jsCallForm.IsInit", true).Length > 0);
