@@ -2,7 +2,6 @@
 // needs Edge's runtime on Windows). Compiled in its place off Windows. Instead of the page it shows
 // the address it was sent to, one button per public method of each host object (string parameters
 // take the text of the input box; the returned text is shown) and a log of the scripts run.
-using System.Drawing;
 using System.Reflection;
 using Microsoft.Web.WebView2.Core;
 
