@@ -39,11 +39,14 @@ namespace PcLancher
         }
 
         /// <summary>
-        /// Sends the launcher's close event; DataUpload sends it at once, not through its queue.
+        /// Sends the launcher's close event to analytics and to the launcher's server; both send it
+        /// at once, not through their queues.
         /// </summary>
         public static void BeforeExit(string reason)
         {
-            DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_launcher_close, new Dictionary<string, object> { { "reason", reason } });
+            var datas = new Dictionary<string, object> { { "reason", reason } };
+            DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_launcher_close, datas);
+            HttpServiceApi.AddDataReport(DataUpload.SSEvent.mj_pc_launcher_close, datas);
         }
     }
 }

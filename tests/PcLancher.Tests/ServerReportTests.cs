@@ -20,6 +20,9 @@ namespace PcLancher.Tests
                 HttpServiceApi.ReportData(DataUpload.SSEvent.mj_pc_find_game, new Dictionary<string, object> { { "step", "3" } });
                 Assert.True(f.ServerSaw("POST http://api.launcher.example/adjust/testipv6/data/receive", "\"type\": \"mj_pc_find_game\"", "\"step\": \"3\""));
 
+                WindowsInfo.BeforeExit("close_window");
+                Assert.True(f.ServerSaw("POST http://api.launcher.example/adjust/testipv6/data/receive", "\"type\": \"mj_pc_launcher_close\"", "\"reason\": \"close_window\""));
+
                 Task gclid = Task.Run(() => HttpServiceApi.GetLongGclidFunc("short1"));
                 Assert.True(gclid.Wait(15000));
                 Assert.Equal("long-short1", DefineConfig.GClidId);
