@@ -60,7 +60,7 @@ namespace PcLancher
                     try
                     {
                         // On failure the loop retries at once, skipping the sleep.
-                        keys = ReportSSData.Keys.ToArray();
+                        lock (ReportSSData) keys = ReportSSData.Keys.ToArray();
                     }
                     catch
                     {
@@ -70,9 +70,10 @@ namespace PcLancher
                     {
                         for (int i = 0; i < keys.Length; i++)
                         {
-                            ReportEventPush data = ReportSSData[keys[i]];
+                            ReportEventPush data;
+                            lock (ReportSSData) data = ReportSSData[keys[i]];
                             RePortEvent(data.eventName, data.reportData);
-                            ReportSSData.Remove(keys[i]);
+                            lock (ReportSSData) ReportSSData.Remove(keys[i]);
                         }
                     }
                     catch { }
@@ -187,7 +188,7 @@ namespace PcLancher
             else
             {
                 // Keys are fresh UUIDs, so the same event can be queued any number of times.
-                ReportSSData.Add(eventId, push);
+                lock (ReportSSData) ReportSSData.Add(eventId, push);
                 Console.WriteLine($"AddSSReport:{theEvent} {JsonConvert.SerializeObject(theDatas)}");
             }
         }

@@ -38,8 +38,8 @@ namespace PcLancher
         private static string DataReportAction = "/data/receive";
         private static string GadsReportAction = "/gads";
         /// <summary>
-        /// Queue of pending reports keyed by a fresh UUID; it is a plain Dictionary filled by
-        /// callers and drained by the ServerDataReport thread.
+        /// Queue of pending reports keyed by a fresh UUID; it is a plain Dictionary, locked while
+        /// used, filled by callers and drained by the ServerDataReport thread.
         /// </summary>
         static public Dictionary<string, DataUpload.ReportEventPush> ReportServerData = new Dictionary<string, DataUpload.ReportEventPush>();
 
@@ -54,8 +54,8 @@ namespace PcLancher
             GG_success_extract_exe = 6,
         }   // 限定類型
         /// <summary>
-        /// Retries only when an exception is thrown, sleeping 3 seconds between tries; a null
-        /// response, a non-"0" error or a normal return ends the loop after one pass.
+        /// Retries only when an exception is thrown, sleeping 3 seconds between tries, three tries
+        /// at most; a null response, a non-"0" error or a normal return ends the loop after one pass.
         /// </summary>
         public static void GetLongGclidFunc(string shortGclid ="")
         {
@@ -89,6 +89,10 @@ namespace PcLancher
                     break;
                 }catch(Exception er)
                 {
+                    if (errorCnt >= 3)
+                    {
+                        break;
+                    }
                     Thread.Sleep(3000);
                     continue;
                 }
@@ -141,7 +145,7 @@ namespace PcLancher
                 HttpServiceApi.ReportData(DataUpload.SSEvent.mj_pc_launcher_close, theDatas);
                 return;
             }
-            ReportServerData.Add(uuidStr, reportPush);
+            lock (ReportServerData) ReportServerData.Add(uuidStr, reportPush);
         }
 
         public static void ToStartSSreportThread()
@@ -160,12 +164,14 @@ namespace PcLancher
             while (true) {
                 if (ReportServerData.Count > 0 && ReportServerData.Count > 0)
                 {
-                    string[] keys = ReportServerData.Keys.ToArray();
+                    string[] keys;
+                    lock (ReportServerData) keys = ReportServerData.Keys.ToArray();
                     for (var i = 0; i < keys.Length; i++)
                     {
-                        var reportEvent = ReportServerData[keys[i]];
+                        DataUpload.ReportEventPush reportEvent;
+                        lock (ReportServerData) reportEvent = ReportServerData[keys[i]];
                         HttpServiceApi.ReportData(reportEvent.eventName, reportEvent.reportData);
-                        ReportServerData.Remove(keys[i]);
+                        lock (ReportServerData) ReportServerData.Remove(keys[i]);
                     }
                 }
                 Thread.Sleep(200);

@@ -15,6 +15,7 @@ namespace PcLancher.Tests
         [Fact]
         public void DataReportAndAttributionReachTheApiHost()
         {
+            string apiHost = DefineConfig.ApiHost;
             try
             {
                 HttpServiceApi.ReportData(DataUpload.SSEvent.mj_pc_find_game, new Dictionary<string, object> { { "step", "3" } });
@@ -27,10 +28,17 @@ namespace PcLancher.Tests
                 Assert.True(gclid.Wait(15000));
                 Assert.Equal("long-short1", DefineConfig.GClidId);
                 Assert.True(f.ServerSaw("POST http://api.launcher.example/adjust/testipv6/gads", "\"type\": \"GG_open_downloader\"", "\"gclid\": \"long-short1\""));
+
+                // An unreachable server: three tries, then it gives up.
+                DefineConfig.GClidId = "";
+                DefineConfig.ApiHost = "http://127.0.0.1:1";
+                gclid = Task.Run(() => HttpServiceApi.GetLongGclidFunc("short2"));
+                Assert.True(gclid.Wait(15000));
+                Assert.Equal("", DefineConfig.GClidId);
             }
             finally
             {
-                DefineConfig.GClidId = "";
+                (DefineConfig.GClidId, DefineConfig.ApiHost) = ("", apiHost);
             }
         }
     }
