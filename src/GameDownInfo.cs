@@ -34,7 +34,7 @@ namespace PcLancher
             }
             if (!InitGameDownInfoData.IsInit || !InitGameDownInfoData.IsOk)
             {
-                thisForm.PopWlanError();
+                thisForm?.PopWlanError();
                 return;
             }
             //在获取大厅的文件大小
@@ -52,7 +52,7 @@ namespace PcLancher
 
             if (InitGameDownInfoData.TotalSize == 0)
             {
-                thisForm.PopWlanError();
+                thisForm?.PopWlanError();
             }
             Console.WriteLine("InitGameDownInfoData:" + JsonConvert.SerializeObject(InitGameDownInfoData));
         }
@@ -141,6 +141,7 @@ namespace PcLancher
                     var request = new HttpRequestMessage(HttpMethod.Get, GameDownUrl);
 
                     HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                    response.EnsureSuccessStatusCode();
                     long? contentLength = response.Content.Headers.ContentLength;
                     var etag = response.Headers.ETag?.ToString() ?? "";
                     string eTagUse = etag != "" ? etag.Trim('"').Trim('\"') : "";

@@ -26,6 +26,23 @@ namespace PcLancher.Tests
         [Fact]
         public async Task DownloadInfoIsFetched()
         {
+            string apiHost = DefineConfig.ApiHost;
+            try
+            {
+                // A failing info request, with no form to tell, ends without an exception.
+                DefineConfig.ApiHost = f.Url + "/missing";
+                await new GameDownInfo().InitGameDownInfo();
+                Assert.False(GameDownInfo.InitGameDownInfoData.IsInit);
+            }
+            finally
+            {
+                DefineConfig.ApiHost = apiHost;
+            }
+            // An error answer from the download server gives no package size.
+            GameDownInfo.InitGameDownInfoData.TotalSize = 0;
+            await GameDownInfo.GetDownFileSize(f.Url + "/missing.zip");
+            Assert.Equal(0, GameDownInfo.InitGameDownInfoData.TotalSize);
+
             await new GameDownInfo().InitGameDownInfo(f.Form);
             GameDownInfoStruct info = GameDownInfo.InitGameDownInfoData;
             Assert.True(info.IsInit && info.IsOk);
