@@ -390,7 +390,8 @@ namespace PcLancher
                 }
                 else
                 {
-                    File.Delete(downRealFile);
+                    if (!isJustCheck)
+                        File.Delete(downRealFile);
                     step = 1;//未下载完毕，下载也行 拆包，下一步是对比文件并下载
                 }
             }
@@ -579,7 +580,7 @@ namespace PcLancher
                 Console.WriteLine($"create trunk :{ex.Message}");
                 _theForm?.AuthPermissinPop();
             }
-            catch (IOException ex)
+            catch (IOException ex) when (ex.HResult == unchecked((int)0x80070070))
             {
                 Console.WriteLine($"create trunk 磁盘空间不足3:{ex.Message} ex.HResult:{ex.HResult}");
                 long needSpace = GameDownInfo.InitGameDownInfoData.TotalSize * 2;
@@ -783,7 +784,8 @@ namespace PcLancher
 
                     var task = Task.Run(async () =>
                     {
-                        // 循环重试机制
+                        // 循环重试机制：失败后隔1秒重试，三次失败则暂停并提示网络错误
+                        int tryTime = 0;
                         while (!trunkList[j].IsCompleted && !cts.IsCancellationRequested)
                         {
                             if (!File.Exists(tempFile))
@@ -811,8 +813,15 @@ namespace PcLancher
                                 if (trunkList[j].IsCompleted)
                                     semaphore.Release();
                             }
-                            if (trunkList[j].IsCompleted)
+                            if (trunkList[j].IsCompleted || cts.IsCancellationRequested)
                                 break;
+                            if (++tryTime > 2)
+                            {
+                                PauseAll();
+                                _theForm?.PopWlanError();
+                                break;
+                            }
+                            await Task.Delay(1000);
                         }
                     }, cts.Token);
 
@@ -824,7 +833,8 @@ namespace PcLancher
                             _taskMap.TryRemove(t, out _);
                         }
                         cts?.Dispose();
-                        semaphore.Release(); // 释放槽位
+                        if (!trunkList[j].IsCompleted)
+                            semaphore.Release(); // 未完成的分片在此释放槽位
                     }, TaskScheduler.Default);
                     tasks.Add(task);
                     _taskMap.TryAdd(task, cts);
@@ -1062,7 +1072,7 @@ namespace PcLancher
                 Console.WriteLine($"TrunkTaskDown 磁盘空间不足3:{ex.Message}");
                 long needSpace = GameDownInfo.InitGameDownInfoData.TotalSize * 2;
                 _theForm?.NeedSpaceWinPop(needSpace, null, _theForm.ConfirmUnzipErrorRetry);
-                return;
+                throw new OperationCanceledException("Disk full");
             }
 
             // 最终检查

@@ -83,7 +83,7 @@ namespace PcLancher.Tests
         }
 
         [Fact]
-        public async Task ChangedETagDuringDownloadPauses()
+        public async Task AChangedFileOrAFailingServerPausesTheDownload()
         {
             GameInstallMain._theForm = null;
             string trunks = Directory.CreateDirectory(Path.Combine(folder, "DemoGame.zip_trunk")).FullName;
@@ -96,6 +96,22 @@ namespace PcLancher.Tests
             Assert.False(GameDownInfo.InitGameDownInfoData.IsInstallIng);
             Assert.Equal(0, new FileInfo(Path.Combine(trunks, "trunk_0")).Length);
             Thread.Sleep(2500); // PauseToDeleteTrunk tells the (absent) form after 2 s
+
+            // Each chunk is tried three times, a second apart; then the download pauses.
+            await Chunks(totalSize);
+            GameInstallMain.gameDownProcessInfo.IsStop = false;
+            GameDownInfo.InitGameDownInfoData.IsInstallIng = true;
+            Task download = main.TrunkTaskDown(f.Url + "/missing.zip", trunks);
+            try
+            {
+                Assert.Same(download, await Task.WhenAny(download, Task.Delay(20000)));
+                Assert.True(GameInstallMain.gameDownProcessInfo.IsStop);
+                Assert.False(GameDownInfo.InitGameDownInfoData.IsInstallIng);
+            }
+            finally
+            {
+                main.PauseAll();
+            }
         }
 
         [Fact]
