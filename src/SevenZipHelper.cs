@@ -34,6 +34,7 @@ namespace PcLancher
 
             Process process = new Process { StartInfo = psi };
             process.Start();
+            process.StandardOutput.ReadToEnd(); // 读完输出，免得管道写满后7z阻塞
             process.WaitForExit();
 
             if (process.ExitCode != 0)
@@ -93,9 +94,9 @@ namespace PcLancher
                     if (!ishave)
                     {
                         // Parses the text before the first '%', e.g. "  45% - a.dll" gives 45;
-                        // text that is not a number throws on the output-reading thread.
-                        var percent = double.Parse(e.Data.Split('%')[0]);
-                        progress?.Report(percent);
+                        // a line whose text there is not a number is no progress and is skipped.
+                        if (double.TryParse(e.Data.Split('%')[0], out var percent))
+                            progress?.Report(percent);
                     }
                 }
             };
