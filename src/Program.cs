@@ -167,9 +167,9 @@ namespace PcLancher
             foreach (var process in processes)
             {
                 // Returns the first other process with the same process name, provided the
-                // executing assembly's path, with slashes turned into backslashes, matches this
+                // executing assembly's path, with slashes turned into backslashes, matches that
                 // process's main module path.
-                if (process.Id != currentProcess.Id && Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == currentProcess.MainModule.FileName)
+                if (process.Id != currentProcess.Id && Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == process.MainModule.FileName)
                 {
                     return process;
                 }
