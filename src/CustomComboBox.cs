@@ -91,17 +91,17 @@ namespace PcLancher
         private Image dropdownBackground;
 
         /// <summary>
-        /// The background image is drawn only for index -1, which is not a real row; real rows get
-        /// their item text in the fore colour.
+        /// The background image, when set, is drawn under each row; real rows get their item text
+        /// in the fore colour.
         /// </summary>
         private void ListBox_DrawItem(object sender, DrawItemEventArgs e)
         {
             e.DrawBackground();
-            if (dropdownBackground != null && e.Index == -1)
+            if (dropdownBackground != null)
             {
                 e.Graphics.DrawImage(dropdownBackground, e.Bounds);
             }
-            else if (e.Index >= 0)
+            if (e.Index >= 0)
             {
                 using (Brush brush = new SolidBrush(e.ForeColor))
                 {
@@ -124,7 +124,7 @@ namespace PcLancher
         /// </summary>
         private void ShowDropDown()
         {
-            listBox.Location = new Point(0, this.Height);
+            listBox.Location = new Point(this.Left, this.Bottom);
             listBox.Width = this.Width;
             listBox.Visible = true;
             isDroppedDown = true;

@@ -25,7 +25,7 @@ namespace PcLancher
                 }
                 else
                 {
-                    using (File.Create(Path.Combine(path, "test.tmp"))) { }
+                    using (File.Create(Path.Combine(path, "test.tmp"), 1, FileOptions.DeleteOnClose)) { }
                 }
                 return true;
             }

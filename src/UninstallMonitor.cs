@@ -155,7 +155,7 @@ namespace PcLancher
                 // 删除所有子文件夹（后序遍历确保空文件夹）
                 foreach (string dir in Directory.GetDirectories(targetDir))
                 {
-                    DeleteDirectory(dir);
+                    DeleteDirectory(dir, isLockExtra);
                 }
 
                 // 删除根目录

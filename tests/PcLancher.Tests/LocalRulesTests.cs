@@ -151,8 +151,9 @@ namespace PcLancher.Tests
         {
             string folder = f.NewFolder();
             Assert.True(PermissionChecker.CanWriteToPath(folder));
-            Assert.True(File.Exists(Path.Combine(folder, "test.tmp")));
-            Assert.True(PermissionChecker.CanWriteToPath(Path.Combine(folder, "test.tmp")));
+            Assert.False(File.Exists(Path.Combine(folder, "test.tmp")));
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "");
+            Assert.True(PermissionChecker.CanWriteToPath(Path.Combine(folder, "a.txt")));
         }
 
         [Fact]
@@ -180,7 +181,7 @@ namespace PcLancher.Tests
             {
                 using (var form = new Form())
                 {
-                    var combo = new CustomComboBox();
+                    var combo = new CustomComboBox { Location = new Point(30, 50) };
                     form.Controls.Add(combo);
                     form.Show();
                     var button = combo.Controls.OfType<Button>().Single();
@@ -190,6 +191,7 @@ namespace PcLancher.Tests
                     button.PerformClick();
                     Assert.True(list.Visible);
                     Assert.Same(form, list.Parent);
+                    Assert.Equal(new Point(30, 50 + combo.Height), list.Location);
                     button.PerformClick();
                     Assert.False(form.Controls.Contains(list));
 
