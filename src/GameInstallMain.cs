@@ -243,7 +243,7 @@ namespace PcLancher
             }
             return false;
         }
-        public async Task<(string installStep, double process, string downSize, string allSize)> InstallGameInfoGetAsync()
+        public async Task<(string installStep, double progress, string downSize, string allSize)> InstallGameInfoGetAsync()
         {
             GameInstallInfo gameInstall = new GameInstallInfo();
             string oldGamePath = gameInstall.GameInstallPath();
@@ -271,7 +271,7 @@ namespace PcLancher
                     installStep = "download";
                     break;
             }
-            double process = 0;
+            double progress = 0;
             long hasDownSize = 0;
             string hasDownSizeStr = "";
             string allSize = "";
@@ -290,11 +290,11 @@ namespace PcLancher
 
                 if (hasDownSize > 1)
                 {
-                    process = Math.Round((double)hasDownSize / (double)gameBaseInfo.TotalSize * 100, 2);
+                    progress = Math.Round((double)hasDownSize / (double)gameBaseInfo.TotalSize * 100, 2);
                 }
             }
             // 返回分析结果
-            return (installStep, process, hasDownSizeStr, allSize);
+            return (installStep, progress, hasDownSizeStr, allSize);
         }
 
 

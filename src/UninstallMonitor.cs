@@ -67,7 +67,7 @@ namespace PcLancher
                 return false;
             }
         }
-        public (bool issuccess, string errctpde, string errmsg) DeleteGamePath()
+        public (bool issuccess, string errortype, string errmsg) DeleteGamePath()
         {
             GameInstallInfo gameInstallInfo = new GameInstallInfo();
             //我们得加上游戏名称~不然下载器会搞不清状况~
