@@ -24,7 +24,7 @@ namespace PcLancher
             SSAppId = iniFile.ReadValue("Game", "SSAppId") is { } s && s != "" ? s : SSAppId;
             // Test mode only when IsTest is exactly "9999"; it then points ApiHost at the test
             // host.
-            isTest = (iniFile.ReadValue("Game", "IsTest") == "9999" ? 1 : 0) != 0;
+            isTest = iniFile.ReadValue("Game", "IsTest") == "9999";
             if (DefineConfig.isTest)
             {
                 DefineConfig.ApiHost = DefineConfig.ApiHostTest;

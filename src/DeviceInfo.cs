@@ -43,8 +43,7 @@ namespace PcLancher
                 freeSpace = originSpace / 1024.0 / 1024.0 / 1024.0;
                 theUnit = "G";
             }
-            double retSpace = 0;
-            retSpace = Math.Ceiling(freeSpace);
+            double retSpace = Math.Ceiling(freeSpace);
             if (theUnit == "G")
             {
                 retSpace = Math.Ceiling(freeSpace * 100) / 100.0;

@@ -70,8 +70,7 @@ namespace PcLancher
                     var response = await client.SendAsync(request, HttpCompletionOption.ResponseContentRead);
                     response.EnsureSuccessStatusCode();
                     string responseContent = await response.Content.ReadAsStringAsync();
-                    var apiResponse = JsonConvert.DeserializeObject<GetApiUrlResponse>(responseContent);
-                    GetApiUrlResponse getApiUrlResult = apiResponse;
+                    GetApiUrlResponse getApiUrlResult = JsonConvert.DeserializeObject<GetApiUrlResponse>(responseContent);
                     if (getApiUrlResult != null && getApiUrlResult.Error == 0)
                     {
                         Dictionary<string, Object> realData = getApiUrlResult.Data;
@@ -144,7 +143,7 @@ namespace PcLancher
                     response.EnsureSuccessStatusCode();
                     long? contentLength = response.Content.Headers.ContentLength;
                     var etag = response.Headers.ETag?.ToString() ?? "";
-                    string eTagUse = etag != "" ? etag.Trim('"').Trim('\"') : "";
+                    string eTagUse = etag != "" ? etag.Trim('"') : "";
                     Console.WriteLine($"GetDownFileSize response:{contentLength} eTagUse:{eTagUse}");
                     InitGameDownInfoData.DownFileMeta = eTagUse;
                     string fileName = response.Content.Headers.ContentDisposition?.FileName;

@@ -120,7 +120,7 @@ namespace PcLancher
                 js_args.has_down = new DeviceInfo().TurnByteToWhichUnit(cur, 1);
 
                 if (cur > 0)
-                    js_args.progress = Math.Round((double)cur / (double)baseGameInfo.TotalSize * 100, 2);
+                    js_args.progress = Math.Round((double)cur / baseGameInfo.TotalSize * 100, 2);
                 else
                     js_args.progress = 0;
             }
@@ -179,8 +179,6 @@ namespace PcLancher
             try
             {
 
-                GameInstallMain that = this;
-                Form1 mainForm = _mainForm;
                 if (gamestartProcess != null)
                 {
                     if (CheckProcessIdIsRun())
@@ -215,7 +213,7 @@ namespace PcLancher
                 };
                 gamestartProcess.BeginErrorReadLine();
                 // 当进程退出时触发
-                gamestartProcess.Exited += (s, args) => { that.GameCleanup(mainForm); };
+                gamestartProcess.Exited += (s, args) => { GameCleanup(_mainForm); };
 
                 
                 _mainForm.LancherMin();
@@ -228,10 +226,9 @@ namespace PcLancher
         }
         public bool CheckProcessIdIsRun()
         {
-            if (!(gamestartProcess == null))
+            if (gamestartProcess != null)
             {
-                string processName = gamestartProcess.ProcessName.ToString().ToLower();
-                int runId = gamestartProcess.Id;
+                string processName = gamestartProcess.ProcessName.ToLower();
                 //检验当前进程ID的进程存不存在，存在再判断进程名称
                 Process target = Process.GetProcessById(gamestartProcess.Id);
                 string runName = target?.ProcessName.ToLower() ?? "";
@@ -290,7 +287,7 @@ namespace PcLancher
 
                 if (hasDownSize > 1)
                 {
-                    progress = Math.Round((double)hasDownSize / (double)gameBaseInfo.TotalSize * 100, 2);
+                    progress = Math.Round((double)hasDownSize / gameBaseInfo.TotalSize * 100, 2);
                 }
             }
             // 返回分析结果
@@ -854,7 +851,7 @@ namespace PcLancher
                            _theForm?.ExecuteScript("ToStopGame", "");
                            return;
                        }
-                       b = CompareFile();
+                       _ = CompareFile();
                    });// 等待所有任务完成
             }
             catch (OperationCanceledException ex)
@@ -957,7 +954,7 @@ namespace PcLancher
                     {
                         // 3. 确保响应成功
                         response.EnsureSuccessStatusCode();
-                        string realEtag = (response.Headers.ETag?.ToString() ?? "").Trim('\"').Trim('"');
+                        string realEtag = (response.Headers.ETag?.ToString() ?? "").Trim('"');
 
                         Console.WriteLine($"in http:realEtag:{realEtag}");
 
@@ -1187,7 +1184,6 @@ namespace PcLancher
             {
                 uri = new Uri(path == null ? "" : path);
                 var query = new StringBuilder();
-                string queryString = string.Empty;
                 UriBuilder uriBuilder = new UriBuilder(uri)
                 {
                     Query = query.ToString()

@@ -79,7 +79,7 @@ namespace PcLancher
                             JToken? url_arr = jObject?["data"] ?? "";
                             if (url_arr != null)
                             {
-                                DefineConfig.GClidId = (url_arr!=null ? url_arr["gvalue"]?.ToString() : null) ?? "";
+                                DefineConfig.GClidId = url_arr["gvalue"]?.ToString() ?? "";
                                 // The open-downloader event is sent only once the server has
                                 // answered with error "0".
                                 GadsReport(GCEvent.GG_open_downloader);
@@ -118,7 +118,7 @@ namespace PcLancher
             string typeStr = type.ToString();
             String serverUrl = DefineConfig.ApiHost + DefineConfig.HttpServerApiUrl + DataReportAction;
             Dictionary<string, string> reportData = new Dictionary<string, string>();       
-            if (reportDataParam.Count > 0f)
+            if (reportDataParam.Count > 0)
             {
                 foreach(KeyValuePair<string, object> pair in reportDataParam)
                 {
@@ -162,7 +162,7 @@ namespace PcLancher
         /// </summary>
         public static void ServerDataReport() {
             while (true) {
-                if (ReportServerData.Count > 0 && ReportServerData.Count > 0)
+                if (ReportServerData.Count > 0)
                 {
                     string[] keys;
                     lock (ReportServerData) keys = ReportServerData.Keys.ToArray();
@@ -257,7 +257,6 @@ namespace PcLancher
             }
             catch (Exception ex)
             {
-                var st = new StackTrace(ex, true).ToString();
                 WindowsInfo.ConsoleWrite("catch error:" + ex.Message, (int)WindowsInfo.ExceptionFlag.ERROR);
                 WindowsInfo.ConsoleWrite("catch type:" + ex.GetType(), (int)WindowsInfo.ExceptionFlag.ERROR);
                 WindowsInfo.ConsoleWrite("catch track:" + ex.StackTrace, (int)WindowsInfo.ExceptionFlag.ERROR);
@@ -280,15 +279,7 @@ namespace PcLancher
         {
             try
             {
-                HttpWebRequest request = null;
-                if (url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
-                {
-                    request = WebRequest.Create(url) as HttpWebRequest;
-                }
-                else
-                {
-                    request = WebRequest.Create(url) as HttpWebRequest;
-                }
+                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
                 request.Method = "POST";
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.Timeout = 5000;
@@ -319,7 +310,6 @@ namespace PcLancher
                         stream.Write(data, 0, data.Length);
                     }
                 }
-                string[] values = request.Headers.GetValues("Content-Type");
                 // The response is handed to the caller undisposed; the caller closes it, since an
                 // open response holds one of the host's few connections.
                 return request.GetResponse() as HttpWebResponse;

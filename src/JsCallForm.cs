@@ -40,7 +40,7 @@ namespace PcLancher
             Console.WriteLine($"isint init info:{JsonConvert.SerializeObject(gameInstallInfo)} totalSize:{totalSize}");
             // totalSize above zero shows the download info has loaded; until then the page sees
             // state -1.
-            if (gameInstallInfo.IsInit == true && totalSize > 0f)
+            if (gameInstallInfo.IsInit == true && totalSize > 0)
             {
                 Console.WriteLine($"isint gameInstallInfo.Step:{gameInstallInfo.Step}");
                 if (gameInstallInfo.Step == 1)

@@ -61,7 +61,6 @@ namespace PcLancher
         /// </summary>
         public static string WhichBigCatCultrue()
         {
-            var curName = _currentCulture.Name;
             string language = "en";
             foreach (string cul in allowedCultures)
             {
@@ -122,7 +121,6 @@ namespace PcLancher
             var localizedText = _resourceManager.GetString(entry.Value, _currentCulture);
             if (entry.Key is System.Windows.Forms.Control control)
             {
-                if (control is null) { return; }
                 control.Text = localizedText;
             }
             else if (entry.Key is System.Windows.Forms.ToolStripItem toolStripItem)
