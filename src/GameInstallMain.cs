@@ -329,10 +329,10 @@ namespace PcLancher
             {
                 //为空表示没有安装过，更新路径与版本记录
                 //记录安装信息
-                regLibrary.SetRegistry("install_path", gamePath);
-                regLibrary.SetRegistry("install_version", baseInfo.DownVersion);
-                regLibrary.SetRegistry("install_zip_md5", baseInfo.DownfileMd5);
-                regLibrary.SetRegistry("install_down_etag", baseInfo.DownFileMeta);
+                regLibrary.SetRegistry(GameInstallInfo.REG_GAME_INSTALL_PATH, gamePath);
+                regLibrary.SetRegistry(GameInstallInfo.REG_GAME_INSTALL_VERSION, baseInfo.DownVersion);
+                regLibrary.SetRegistry(GameInstallInfo.REG_GAME_INSTALL_ZIP_MD5, baseInfo.DownfileMd5);
+                regLibrary.SetRegistry(GameInstallInfo.REG_GAME_INSTALL_ETAG, baseInfo.DownFileMeta);
             }
             else
             {
@@ -342,7 +342,7 @@ namespace PcLancher
                 {
                     DeleteTrunkForder();
                 }
-                regLibrary.SetRegistry("install_down_etag", baseInfo.DownFileMeta);
+                regLibrary.SetRegistry(GameInstallInfo.REG_GAME_INSTALL_ETAG, baseInfo.DownFileMeta);
             }
             gameDownProcessInfo.IsStop = false;
 
@@ -518,10 +518,10 @@ namespace PcLancher
                     DataUpload.AddSSReport(DataUpload.SSEvent.mj_pc_game_installfinished, new Dictionary<string, object> { { "download_path", Init.initInfo.DownForder } });
                     //写注册表数据
                     Library regLibrary = new Library();
-                    regLibrary.SetRegistry("gamestart_exe", gameFile);
-                    regLibrary.SetRegistry("install_time", "100");
-                    regLibrary.SetRegistry("install_game_company", Init.initInfo.GameCompanyName);
-                    regLibrary.SetRegistry("install_game_product", Init.initInfo.GameProductName);
+                    regLibrary.SetRegistry(GameInstallInfo.REG_GAME_START_EXE, gameFile);
+                    regLibrary.SetRegistry(GameInstallInfo.REG_GAME_INSTALL_TIME, "100");
+                    regLibrary.SetRegistry(GameInstallInfo.REG_GAME_INSTALL_GAMECOMPANY, Init.initInfo.GameCompanyName);
+                    regLibrary.SetRegistry(GameInstallInfo.REG_GAME_INSTALL_GAMEPRODUCTNAME, Init.initInfo.GameProductName);
                     gameDownProcessInfo.Step = 3;
                     Init.initInfo.GameFullExeFile = gameFile;
                     GameDownInfo.InitGameDownInfoData.IsInstallIng = false;

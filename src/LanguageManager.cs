@@ -85,7 +85,7 @@ namespace PcLancher
                     Library info = new Library();
                     // Stored under the game's subkey as "lang", not under the launcher "language"
                     // value.
-                    info.SetRegistry("lang", langdesname);
+                    info.SetRegistry(GameInstallInfo.REG_GAME_LANG, langdesname);
                 }
                 _currentCulture = culture;   
             }
