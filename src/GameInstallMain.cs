@@ -911,7 +911,7 @@ namespace PcLancher
             string checkEtag
             )
         {
-            // 3. 获取已下载文件大小（断点续传核心）
+            // 获取已下载文件大小（断点续传核心）
             long hasPos = new FileInfo(tempPath).Length;
             long blockSize = trunkList[index].TotalSize;
             if (hasPos >= blockSize)
@@ -936,23 +936,23 @@ namespace PcLancher
                 })
                 using (var request = new HttpRequestMessage(HttpMethod.Get, downloadUrl))
                 {
-                    // 4. 动态调整范围（从最后下载位置开始）
+                    // 动态调整范围（从最后下载位置开始）
                     long fromPos = Math.Max(0, start + hasPos);
                     long toPos = Math.Min(end, fileSize - 1);
                     Console.WriteLine($"downtrunkrange:{index} hasPos:{hasPos} from:{fromPos} to:{toPos}");
 
-                    // 5. 设置请求头
+                    // 设置请求头
                     request.Headers.Range = new RangeHeaderValue(fromPos, toPos);
 
 
-                    // 2. 使用HttpCompletionOption.ResponseHeadersRead提高性能
+                    // 使用HttpCompletionOption.ResponseHeadersRead提高性能
                     using (var response = await httpClient.SendAsync(
                         request,
                         HttpCompletionOption.ResponseHeadersRead,
                         csToken
                     ))
                     {
-                        // 3. 确保响应成功
+                        // 确保响应成功
                         response.EnsureSuccessStatusCode();
                         string realEtag = (response.Headers.ETag?.ToString() ?? "").Trim('"');
 
@@ -964,7 +964,7 @@ namespace PcLancher
                             return;
                         }
 
-                        // 6. 高效读写流操作
+                        // 高效读写流操作
                         int bufferSize = 81920; // 80KB 缓冲区
                         if (_globalCts.IsCancellationRequested)
                         {

@@ -15,8 +15,8 @@ namespace PcLancher
         //环境变量=预加载的环境信息
 
 
-        public static WebView2Optimizer Instance; // 1. 声明静态实例变量
-        private const string WEBVIEW2_URL = "https://go.microsoft.com/fwlink/p/?LinkId=2124703"; // 2. WebView2 运行时下载地址
+        public static WebView2Optimizer Instance; // 声明静态实例变量
+        private const string WEBVIEW2_URL = "https://go.microsoft.com/fwlink/p/?LinkId=2124703"; // WebView2 运行时下载地址
         
         //官网下载地址 WebView2 Web 清单安装程序
         public static string InstallWebview2RuntimeUrl = "https://developer.microsoft.com/microsoft-edge/webview2/";
@@ -30,7 +30,7 @@ namespace PcLancher
 
         public WebView2Optimizer()
         {
-            Instance = this; // 3. 在构造函数中赋值
+            Instance = this; // 在构造函数中赋值
         }
         public string GetCachePath()
         {
